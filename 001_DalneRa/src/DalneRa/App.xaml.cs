@@ -69,8 +69,8 @@ namespace DalneRa
                 // apply everywhere.
                 o.IsGlobalModeEnabled = true;
 
-                var version = MainWindow.ZL_DALNERA_VERSION;
-                var buildNumber = MainWindow.ZL_BUILD_NUMBER;
+                var version = DalneRa.MainWindow.ZL_DALNERA_VERSION;
+                var buildNumber = DalneRa.MainWindow.ZL_BUILD_NUMBER;
                 var release = $"DalneRa@{version}+{buildNumber}";
                 o.Release = release;
 
@@ -86,7 +86,7 @@ namespace DalneRa
 
                     try
                     {
-                        scope.SetTag("user.role", MainWindow.GetSentryUserRole());
+                        scope.SetTag("user.role", DalneRa.MainWindow.GetSentryUserRole());
                     }
                     catch (Exception ex)
                     {
@@ -99,11 +99,12 @@ namespace DalneRa
                     {
                         Id = machineID
                     };
+                    LauncherSentryLogs.SetMachineId(machineID);
                 });
                 // Flushes the logs if the process ends without reaching the finally block. The
                 // handler is removed there once the logs have been shut down.
                 AppDomain.CurrentDomain.ProcessExit += FlushLauncherLogs;
-                LauncherSentryLogs.Start(MainWindow.ZL_DALNERA_VERSION, MainWindow.ZL_BUILD_NUMBER);
+                LauncherSentryLogs.Start(DalneRa.MainWindow.ZL_DALNERA_VERSION, DalneRa.MainWindow.ZL_BUILD_NUMBER);
                 try
                 {
                     // Only the first process to claim this name runs the app; a later launch skips
@@ -140,7 +141,7 @@ namespace DalneRa
                     // being rethrown.
                     SentrySdk.CaptureException(ex, scope =>
                     {
-                        MainWindow.AttachLog(scope);
+                        DalneRa.MainWindow.AttachLog(scope);
                     });
                 }
                 finally

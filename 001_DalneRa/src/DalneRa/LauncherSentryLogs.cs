@@ -43,14 +43,14 @@ namespace DalneRa
                 SetTimestamp = LogSetter<DateTimeOffset>("Timestamp");
                 SetTemplate = LogSetter<string>("Template");
                 SetParameters = LogSetter<ImmutableArray<KeyValuePair<string, object>>>("Parameters");
-                options.Experimental.EnableLogs = true;
+                options.EnableLogs = true;
             }
             catch (Exception ex)
             {
                 // Start checks only SetParameters, so clearing it alone is enough to keep
                 // forwarding off.
                 SetParameters = null;
-                options.Experimental.EnableLogs = false;
+                options.EnableLogs = false;
                 Debug.WriteLine("Launcher Sentry log configuration failed: " + ex.Message);
             }
         }

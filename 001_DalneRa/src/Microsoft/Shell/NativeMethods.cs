@@ -4,6 +4,13 @@ using System.Security;
 
 namespace Microsoft.Shell
 {
+    /// <summary>
+    /// Window message ids, as MessageHandler receives them.
+    /// </summary>
+    internal enum WM
+    {
+    }
+
     //
     // Summary:
     //     Contains methods invoked to managed code. This class suppresses stack walks for
