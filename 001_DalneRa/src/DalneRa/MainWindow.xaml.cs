@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Security.Principal;
+using System.Threading.Tasks;
 using System.Windows;
 using Sentry;
 
@@ -14,8 +16,13 @@ namespace DalneRa
 
         private const string kLogFileName = "DalneRa.log";
         private const string kObledexAppFileName = "ObledexApp.exe";
+        private const string kDownloadFolderName = "Downloads";
+        private const int kDownloadPollMs = 10;
 
         private static readonly object m_LogLock = new object();
+
+        private readonly Localization m_Localization = new Localization();
+        private readonly bool m_bSilentLaunch;
 
         private static string InstallFolder
         {
@@ -30,10 +37,68 @@ namespace DalneRa
         public MainWindow(bool silentLaunch)
         {
             InitializeComponent();
+            m_bSilentLaunch = silentLaunch;
+            string language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            m_Localization.SetLanguage(Localization.IsKnownLanguage(language) ? language : Localization.kLanguageEn);
             if (!silentLaunch)
             {
                 Show();
             }
+            UpdateGame();
+        }
+
+        /// <summary>
+        /// Checks the game's files, downloads and patches an update when there is one, then starts
+        /// the game unless the launch is silent. Runs on the UI thread; only the blocking prep step
+        /// leaves it.
+        /// </summary>
+        private async void UpdateGame()
+        {
+            ObledexPatcher.InitPatcher(Path.Combine(InstallFolder, kDownloadFolderName));
+            ObledexPatcher.SetLocalUpdatePath(InstallFolder);
+            ShowStatus(Localization.kTagStatusChecking);
+            Log("Update check done: " + await ObledexPatcher.DoPatcherUpdateProcessCheck());
+
+            if (ObledexPatcher.IsGameUpdateAvailable())
+            {
+                ShowStatus(Localization.kTagStatusDownloading);
+                bool bPrepared = await Task.Run(() => ObledexPatcher.GetUpdateFiles());
+                Log("Update prep done: " + bPrepared + ", " + ObledexPatcher.GetBytesTotal() + " bytes");
+                if (bPrepared)
+                {
+                    while (ObledexPatcher.UpdatePatching(this))
+                    {
+                        ulong bytesTotal = ObledexPatcher.GetBytesTotal();
+                        m_ProgressBar.Value = bytesTotal == 0 ? 0 : (double)ObledexPatcher.GetBytesCompleted() / bytesTotal;
+                        await Task.Delay(kDownloadPollMs);
+                    }
+                    Log("Update download failed: " + ObledexPatcher.DidUpdateFail());
+                    if (!ObledexPatcher.DidUpdateFail())
+                    {
+                        m_ProgressBar.Value = 1;
+                        ShowStatus(Localization.kTagStatusUpdating);
+                        Log("Update patch done: " + ObledexPatcher.MoveDownloadedFiles());
+                    }
+                }
+                Log("Update finish done: " + ObledexPatcher.FinishPatchProcess(this));
+            }
+
+            if (ObledexPatcher.DidUpdateFail())
+            {
+                ShowStatus(Localization.kTagStatusUpdateFailed, " (" + ObledexPatcher.GetFailedCode() + ")");
+                return;
+            }
+            ShowStatus(Localization.kTagStatusUpToDate);
+            if (!m_bSilentLaunch)
+            {
+                StartObledexApp();
+            }
+        }
+
+        private void ShowStatus(string tag, string detail = "")
+        {
+            m_StatusText.Text = m_Localization.GetText(tag) + detail;
+            Log("Status " + tag + detail);
         }
 
         public static string GetSentryUserRole()
@@ -87,6 +152,7 @@ namespace DalneRa
         /// </summary>
         public void StartObledexApp()
         {
+            ShowStatus(Localization.kTagStatusLaunching);
             var startInfo = new ProcessStartInfo(Path.Combine(InstallFolder, kObledexAppFileName))
             {
                 WorkingDirectory = InstallFolder,
@@ -96,7 +162,7 @@ namespace DalneRa
             {
                 startInfo.EnvironmentVariables[pair.Key] = pair.Value;
             }
-            Process.Start(startInfo);
+            Log("Started " + startInfo.FileName + ", process " + Process.Start(startInfo).Id);
         }
     }
 }
