@@ -63,17 +63,18 @@ namespace DalneRa
             {
                 ShowStatus(Localization.kTagStatusDownloading);
                 bool bPrepared = await Task.Run(() => ObledexPatcher.GetUpdateFiles());
-                Log("Update prep done: " + bPrepared + ", " + ObledexPatcher.GetBytesTotal() + " bytes");
+                ulong bytesTotal = ObledexPatcher.GetBytesTotal();
+                Log("Update prep done: " + bPrepared + ", " + bytesTotal + " bytes");
                 if (bPrepared)
                 {
                     while (ObledexPatcher.UpdatePatching(this))
                     {
-                        ulong bytesTotal = ObledexPatcher.GetBytesTotal();
                         m_ProgressBar.Value = bytesTotal == 0 ? 0 : (double)ObledexPatcher.GetBytesCompleted() / bytesTotal;
                         await Task.Delay(kDownloadPollMs);
                     }
-                    Log("Update download failed: " + ObledexPatcher.DidUpdateFail());
-                    if (!ObledexPatcher.DidUpdateFail())
+                    bool bDownloadFailed = ObledexPatcher.DidUpdateFail();
+                    Log("Update download failed: " + bDownloadFailed);
+                    if (!bDownloadFailed)
                     {
                         m_ProgressBar.Value = 1;
                         ShowStatus(Localization.kTagStatusUpdating);
