@@ -15,7 +15,7 @@ namespace CloseLauncher
                     process.Kill();
                     process.WaitForExit();
                 }
-                if (process.ProcessName.ToLower() == "zwiftapp")
+                if (process.ProcessName.ToLower() == "obledexapp")
                 {
                     process.Kill();
                     process.WaitForExit();
