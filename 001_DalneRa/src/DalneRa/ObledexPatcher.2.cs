@@ -130,10 +130,10 @@ namespace DalneRa
         /// </summary>
         public static string GetCurrentFileName()
         {
-            // A null pointer gives null here, and the Contains call would then throw.
+            // A null pointer gives null here, which is reported as no file.
             var str = Marshal.PtrToStringAnsi(patcher_GetSoftwareUpdateCurFileName());
 
-            if (!str.Contains("data"))
+            if (str == null || !str.Contains("data"))
             {
                 return "";
             }
@@ -338,9 +338,12 @@ namespace DalneRa
             }
             else
             {
-                // The verification result is not used; success is reported on the failure flag
-                // alone.
-                patcher_VerifyLocalSoftwareFiles();
+                // Files that fail verification fail the update.
+                if (!patcher_VerifyLocalSoftwareFiles())
+                {
+                    m_bUpdateFailed = true;
+                    return false;
+                }
                 return true;
             }
         }

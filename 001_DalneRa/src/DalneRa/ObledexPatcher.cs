@@ -264,8 +264,8 @@ namespace DalneRa
         static extern int patcher_GetExperimentationUpdateInterval();
 
         /// <summary>
-        /// Sticky failure flag. The poll loops set it on native failure. Only a successful download
-        /// finish and ResetPatcher clear it.
+        /// Sticky failure flag. The poll loops set it on native failure, and FinishPatchProcess on
+        /// failed verification. Only a successful download finish and ResetPatcher clear it.
         /// </summary>
         private static bool m_bUpdateFailed = false;
         private static bool m_bisUpdating = false;
@@ -521,9 +521,8 @@ namespace DalneRa
 
             if (!m_bUpdateFailed)
             {
-                // The verification result is discarded. The return value reflects only the sticky
-                // failure flag.
-                patcher_VerifyLocalSoftwareFiles();
+                // Files that fail verification fail the update.
+                if (!patcher_VerifyLocalSoftwareFiles()) { m_bUpdateFailed = true; return false; }
                 return true;
             }
 
