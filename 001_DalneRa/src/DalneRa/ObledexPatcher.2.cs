@@ -23,7 +23,7 @@ namespace DalneRa
         /// Stored for callers only; nothing in this class reads it except GetIsUpdating, and
         /// ResetPatcher clears it.
         /// </summary>
-        private static bool m_bisUpdating = false;
+        private static bool m_bIsUpdating = false;
 
         [DllImport("Patcher.dll")] static extern void patcher_SetUserDataBasePath(string basePath);
         [DllImport("Patcher.dll")] static extern void patcher_Init(StringBuilder downloadPath);
@@ -167,12 +167,12 @@ namespace DalneRa
 
         public static bool GetIsUpdating()
         {
-            return m_bisUpdating;
+            return m_bIsUpdating;
         }
 
         public static void SetIsUpdating(bool isUpdating)
         {
-            m_bisUpdating = isUpdating;
+            m_bIsUpdating = isUpdating;
         }
 
         public static bool InternetConnected()
@@ -393,7 +393,7 @@ namespace DalneRa
         {
             patcher_SoftwareUpdateProcessReset();
             m_bUpdateFailed = false;
-            m_bisUpdating = false;
+            m_bIsUpdating = false;
         }
         
         public static bool IsPatching()

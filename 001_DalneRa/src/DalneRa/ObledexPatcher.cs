@@ -1,16 +1,9 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Diagnostics;
 using System.Windows;
-using System.Windows.Controls.Primitives;
-using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Timers;
-using MessageBox = System.Windows.MessageBox;
-using Process = System.Diagnostics.Process;
-using Sentry.Extensibility;
 
 namespace DalneRa
 {
@@ -268,7 +261,7 @@ namespace DalneRa
         /// failed verification. Only a successful download finish and ResetPatcher clear it.
         /// </summary>
         private static bool m_bUpdateFailed = false;
-        private static bool m_bisUpdating = false;
+        private static bool m_bIsUpdating = false;
 
         /// <summary>
         /// Native failed-operation buckets.
@@ -336,35 +329,21 @@ namespace DalneRa
 
         public static string GetLocalDownloadPath()
         {
-            IntPtr nativeString = patcher_GetLocalDownloadPath();
-            string ret = FromNativeUtf8(nativeString);
-            if (string.IsNullOrEmpty(ret))
-            {
-                return "";
-            }
-
-            return ret;
+            return FromNativeUtf8(patcher_GetLocalDownloadPath());
         }
 
         public static string GetLocalUpdatePath()
         {
-            IntPtr nativeString = patcher_GetLocalUpdatePath();
-            string ret = FromNativeUtf8(nativeString);
-            if (string.IsNullOrEmpty(ret))
-            {
-                return "";
-            }
-
-            return ret;
+            return FromNativeUtf8(patcher_GetLocalUpdatePath());
         }
 
         public static bool GetIsUpdating()
         {
-            return m_bisUpdating;
+            return m_bIsUpdating;
         }
         public static void SetIsUpdating(bool isUpdating)
         {
-            m_bisUpdating = isUpdating;
+            m_bIsUpdating = isUpdating;
         }
         public static bool InternetConnected()
         {
@@ -428,9 +407,7 @@ namespace DalneRa
 
         public static string GetFailedFile()
         {
-            IntPtr nativeString = patcher_GetFailed_File();
-            string ret = FromNativeUtf8(nativeString);
-            return ret;
+            return FromNativeUtf8(patcher_GetFailed_File());
         }
 
         /// <summary>
@@ -536,8 +513,7 @@ namespace DalneRa
 
         public static string GetLauncherUpdateURL()
         {
-            string ret = FromNativeUtf8(patcher_GetLauncherUpdateURL());
-            return ret;
+            return FromNativeUtf8(patcher_GetLauncherUpdateURL());
         }
 
         public static string GetCurrentVersion()
@@ -569,7 +545,7 @@ namespace DalneRa
             // carries into the next run.
             patcher_SoftwareUpdateProcessReset();
             m_bUpdateFailed = false;
-            m_bisUpdating = false;
+            m_bIsUpdating = false;
         }
 
         public static bool IsPatching()
@@ -589,20 +565,17 @@ namespace DalneRa
 
         public static string GetExperimentationVerCur()
         {
-            string ret = FromNativeUtf8(patcher_GetExperimentationVerCur());
-            return ret;
+            return FromNativeUtf8(patcher_GetExperimentationVerCur());
         }
 
         public static string GetExperimentationConfigCommand()
         {
-            string ret = FromNativeUtf8(patcher_GetExperimentationConfigCommand());
-            return ret;
+            return FromNativeUtf8(patcher_GetExperimentationConfigCommand());
         }
 
         public static string GetExperimentationConfigExe()
         {
-            string ret = FromNativeUtf8(patcher_GetExperimentationConfigExe());
-            return ret;
+            return FromNativeUtf8(patcher_GetExperimentationConfigExe());
         }
 
         public static int GetExperimentationUpdateInterval()
