@@ -4,11 +4,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
 using Microsoft.Shell;
 using Microsoft.Win32;
 using Sentry;
-using DalneRa;
 
 namespace DalneRa
 {
@@ -71,8 +69,7 @@ namespace DalneRa
 
                 var version = DalneRa.MainWindow.ZL_DALNERA_VERSION;
                 var buildNumber = DalneRa.MainWindow.ZL_BUILD_NUMBER;
-                var release = $"DalneRa@{version}+{buildNumber}";
-                o.Release = release;
+                o.Release = $"DalneRa@{version}+{buildNumber}";
 
                 o.AutoSessionTracking = true;
                 LauncherSentryLogs.Configure(o);
@@ -121,13 +118,11 @@ namespace DalneRa
                     }
                     else
                     {
-                        var myName = Unique;
-                        var myProcesses = new List<Process>(Process.GetProcessesByName(myName));
-                        foreach (var proc in myProcesses)
+                        foreach (var proc in Process.GetProcessesByName(Unique))
                         {
                             // Skip this process so the focus goes to the copy that is already
                             // running; only the first other match gets it.
-                            if (proc.Id != Process.GetCurrentProcess().Id) // don't do anything about us
+                            if (proc.Id != Process.GetCurrentProcess().Id)
                             {
                                 SetForegroundWindow(proc.MainWindowHandle);
                                 break;
@@ -164,8 +159,6 @@ namespace DalneRa
         {
             MainWindow mainWindow = Current.MainWindow as MainWindow;
             mainWindow.RestoreWindow();
-
-            IntPtr hWnd = new WindowInteropHelper(Current.MainWindow).Handle;
             BringWindowToTop(Process.GetCurrentProcess().MainWindowHandle);
 
             return true;

@@ -97,7 +97,7 @@ namespace DalneRa
                 // These clear the "{0}" template and its parameter, so the entry carries only the
                 // formatted body.
                 SetTemplate(log, null);
-                SetParameters(log, System.Collections.Immutable.ImmutableArray<KeyValuePair<string, object>>.Empty);
+                SetParameters(log, ImmutableArray<KeyValuePair<string, object>>.Empty);
                 log.SetAttribute("component", "launcher");
                 log.SetAttribute("launcher.platform", "windows");
                 log.SetAttribute("os.name", "Windows");

@@ -137,7 +137,7 @@ namespace DalneRa
             LoadLanguage(language, m_CurrentLanguageDictionary);
             // English stays loaded across language changes. It is re-read only while its table
             // holds no entries.
-            if (m_EnglishDictionary.Count() == 0)
+            if (m_EnglishDictionary.Count == 0)
             {
                 LoadLanguage(kLanguageEn, m_EnglishDictionary);
             }

@@ -89,8 +89,8 @@ namespace Microsoft.Shell
             }
             finally
             {
-                // Ignore return value 
-                IntPtr p = _LocalFree(argv);
+                // The return value is ignored.
+                _LocalFree(argv);
             }
         }
 
